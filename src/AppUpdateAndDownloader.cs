@@ -920,17 +920,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		{
 			return;
 		}
-		StringBuilder path = new StringBuilder();
-		path.Append(strs[0]);
-		path.Append(_currUrls.url);
-		for (int i = 1; i < strs.Length; i++)
-		{
-			path.Append(strs[i]);
-			if (i + 1 < strs.Length)
-				path.Append("/");
-		}
 		_currentSonApp = app;
-		StartCoroutine(_DownLoad(path.ToString(), localUrl, onProgress, onComplete, onFail, isZip: isZip, autoMoveFile: true));
+		StartCoroutine(_DownLoad(fileUrl, localUrl, onProgress, onComplete, onFail, isZip: isZip, autoMoveFile: true));
 	}
 
 	//首先先去服务器上找对应的 zip
