@@ -241,6 +241,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 		if (www.error != null)
 		{
+			if (OnFail != null)
+			{
+				OnFail(MAINAPP);
+			}
 			yield break;
 		}
 
@@ -263,9 +267,16 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						   Application.persistentDataPath + "/" + file));
 			}
 			yield return new WaitForEndOfFrame();
-			ZipUtility.UnzipFile(Application.persistentDataPath + "/" + file,
+			if (!ZipUtility.UnzipFile(Application.persistentDataPath + "/" + file,
 								  Application.persistentDataPath,
-								  null);
+								  null))
+			{
+				if (OnFail != null)
+				{
+					OnFail(MAINAPP);
+				}
+				yield break;
+			}
 			yield return new WaitForEndOfFrame();
 			File.Delete(Application.persistentDataPath + "/" + file);
 			yield return new WaitForEndOfFrame();
@@ -353,6 +364,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			///-----------------2.1添加自解压功能-------------------
 			///
 			string[] strFiles = { localAppTemp + "lua.zip", localAppTemp + ".zip", localAppTemp + "raw.zip" };
+			bool extracted = true;
 			for (int i = 0; i < strFiles.Length; i++)
 			{
 				var file = strFiles[i];
@@ -370,7 +382,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 							   Application.persistentDataPath + "/" + file));
 				}
 				yield return new WaitForEndOfFrame();
-				ZipUtility.UnzipFile(Application.persistentDataPath + "/" + file,
+				extracted &= ZipUtility.UnzipFile(Application.persistentDataPath + "/" + file,
 									  Application.persistentDataPath,
 									  null);
 				yield return new WaitForEndOfFrame();
@@ -384,7 +396,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 			}
 			////最后解压成功了才创建miniappTxt
-			File.WriteAllText(Application.persistentDataPath + "/" + localAppTemp + ".txt", www.text);
+			if (extracted)
+				File.WriteAllText(Application.persistentDataPath + "/" + localAppTemp + ".txt", www.text);
 			www.Dispose();
 		}
 
@@ -712,6 +725,15 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				yield break;
 			}
 			yield return UnZip(localfile, dataPath);
+			if (!File.Exists(localfile))
+			{
+				PluginManager.Instance.analyticsPlugin.SendEvent("download_fail", dic);
+				if (OnFail != null)
+				{
+					OnFail(_currentSonApp);
+				}
+				yield break;
+			}
 
 			yield return new WaitForEndOfFrame();
 
@@ -729,6 +751,15 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			}
 			///-----------------2.1添加自解压功能-------------------
 			yield return UnZip(localfile, dataPath);
+			if (!File.Exists(localfile))
+			{
+				PluginManager.Instance.analyticsPlugin.SendEvent("download_fail", dic);
+				if (OnFail != null)
+				{
+					OnFail(_currentSonApp);
+				}
+				yield break;
+			}
 
 			yield return new WaitForEndOfFrame();
 			fileUrl = _currentSonApp + "raw.zip";
@@ -744,6 +775,15 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				yield break;
 			}
 			yield return UnZip(localfile, dataPath);
+			if (!File.Exists(localfile))
+			{
+				PluginManager.Instance.analyticsPlugin.SendEvent("download_fail", dic);
+				if (OnFail != null)
+				{
+					OnFail(_currentSonApp);
+				}
+				yield break;
+			}
 
 			var rootUrl = GetResRootPath(_currentVersion);
 			WebURL.Length = 0;
@@ -866,13 +906,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				OnProgress(par1 + par2 * pro);
 			}
 		},
-		null, delegate ()
-		{
-			if (OnFail != null)
-			{
-				OnFail(_currentSonApp);
-			}
-		}, true);
+		null, null, true);
 
 		if (OnProgress != null)
 		{

@@ -4,23 +4,25 @@ using Xunit;
 
 public sealed class LocalAppTests : Engine
 {
-	void BundleMainApp()
-	{
-		Zip(root + "/assets/lua.zip", "lua/main/a.lua");
-		Zip(root + "/assets/mainapp.zip", "mainapp/b.bytes");
-		Zip(root + "/assets/mainappraw.zip", "mainappraw/c.raw");
-	}
-
 	[Fact]
 	public void InitGameExtractsTheBundledMainAppOncePerResourceVersion()
 	{
-		BundleMainApp();
+		Zip(root + "/assets/lua.zip", "lua/main/a.lua");
+		Write(root + "/assets/mainapp.zip", "not a zip");
+		Zip(root + "/assets/mainappraw.zip", "mainappraw/c.raw");
 		game.InitGame();
-		Run(() => false, 0.5);
-		Assert.Empty(events);
-		Assert.False(File.Exists(Data("mainapp/b.bytes")));
+		Run(() => events.Count > 0);
+		Assert.Equal(new[] { "fail mainapp" }, events);
 
 		Write(root + "/assets/mainapp.txt", "mainapp/b.bytes|x");
+		game.InitGame();
+		Run(() => events.Count > 1);
+		Assert.Equal("fail mainapp", events[1]);
+		Assert.False(File.Exists(Data("mainapp.txt")));
+
+		File.Delete(root + "/assets/mainapp.zip");
+		Zip(root + "/assets/mainapp.zip", "mainapp/b.bytes");
+		events.Clear();
 		game.InitGame();
 		Run(() => events.Count > 0);
 		Assert.Equal(new[] { "complete mainapp" }, events);
@@ -38,11 +40,14 @@ public sealed class LocalAppTests : Engine
 	[Fact]
 	public void InitLocalSubAppExtractsTheListedSubAppsNotInstalled()
 	{
-		AppConst.iosLocalPro = "done,fish,cake";
+		AppConst.iosLocalPro = "done,fish,rot,cake";
 		foreach (var app in AppConst.iosLocalPro.Split(','))
 		{
 			Zip(root + "/assets/ios/" + app + "lua.zip", "lua/" + app + "/m.lua");
-			Zip(root + "/assets/ios/" + app + ".zip", app + "/d.bytes");
+			if (app == "rot")
+				Write(root + "/assets/ios/rot.zip", "not a zip");
+			else
+				Zip(root + "/assets/ios/" + app + ".zip", app + "/d.bytes");
 			Zip(root + "/assets/ios/" + app + "raw.zip", app + "raw/r.raw");
 			Write(root + "/assets/ios/" + app + ".txt", app + "/d.bytes|x");
 		}
@@ -54,8 +59,9 @@ public sealed class LocalAppTests : Engine
 		Assert.True(File.Exists(Data("fish/d.bytes")) && File.Exists(Data("cakeraw/r.raw")) && File.Exists(Data("lua/cake/m.lua")));
 		Assert.Equal("fish/d.bytes|x", File.ReadAllText(Data("fish.txt")));
 		Assert.False(Directory.Exists(Data("done")));
-		Assert.Equal(6, progress.Count);
-		Assert.Equal(1f, progress[5], 3);
+		Assert.False(File.Exists(Data("rot.txt")));
+		Assert.Equal(9, progress.Count);
+		Assert.Equal(1f, progress[8], 3);
 	}
 
 	[Fact]

@@ -77,10 +77,19 @@ public sealed class NetworkTests : Engine
 	}
 
 	[Fact]
-	public void DownloadSonAppFailsOnAMissingZip()
+	public void DownloadSonAppFailsOnACorruptOrMissingZip()
 	{
 		ServeApp("toast", "");
-		File.Delete(Served("toastraw.zip"));
+		Write(Served("toast.zip"), "not a zip");
+		Write(Served("toast.zip.txt"), Util.md5file(Served("toast.zip")) + "|9");
+		game.DownloadSonApp("toast", 0);
+		Run(() => events.Count > 0);
+		Run(() => false, 0.3);
+		Assert.All(events, e => Assert.Equal("fail toast", e));
+		Assert.False(File.Exists(Data("toast.txt")));
+
+		File.Delete(Served("toast.zip"));
+		events.Clear();
 		game.DownloadSonApp("toast", 0);
 		Run(() => events.Count > 0);
 		Run(() => false, 0.3);
