@@ -13,6 +13,7 @@ public sealed class LocalAppTests : Engine
 		game.InitGame();
 		Run(() => events.Count > 0);
 		Assert.Equal(new[] { "fail mainapp" }, events);
+		Assert.False(File.Exists(Data("lua/main/a.lua")));
 
 		Write(root + "/assets/mainapp.txt", "mainapp/b.bytes|x");
 		game.InitGame();
