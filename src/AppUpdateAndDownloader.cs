@@ -248,8 +248,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			yield break;
 		}
 
-		///-----------------2.1添加自解压功能-------------------
-		///
 		string[] strFiles = { "lua.zip", "mainapp.zip", "mainappraw.zip" };
 		foreach (string file in strFiles)
 		{
@@ -361,8 +359,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				continue;
 			}
 
-			///-----------------2.1添加自解压功能-------------------
-			///
 			string[] strFiles = { localAppTemp + "lua.zip", localAppTemp + ".zip", localAppTemp + "raw.zip" };
 			bool extracted = true;
 			for (int i = 0; i < strFiles.Length; i++)
@@ -749,7 +745,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				}
 				yield break;
 			}
-			///-----------------2.1添加自解压功能-------------------
 			yield return UnZip(localfile, dataPath);
 			if (!File.Exists(localfile))
 			{
