@@ -42,7 +42,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		set { _allowMultiThreadDownload = value; }
 	}
 
-	#region 词语
+	#region 单例
 	private static AppUpdateAndDownloader m_instance;
 	public static AppUpdateAndDownloader Instance
 	{
@@ -145,19 +145,19 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 		_currentVersion = 1;
 		_currRemote = new RemoteConfig();
-		var hostA = new ConfigUrls[2];
+		var defaultUrls = new ConfigUrls[2];
 		if (PluginManager.Instance.internalSDk.isInCN())
 		{
-			hostA[0] = new ConfigUrls("https://cdn-cn.updates.example/", "/", string.Empty);
+			defaultUrls[0] = new ConfigUrls("https://cdn-cn.updates.example/", "/", string.Empty);
 		}
 		else
 		{
-			hostA[0] = new ConfigUrls("https://files.updates.example/file/app/", "/", string.Empty);
-			hostA[1] = new ConfigUrls("https://cdn.updates.example/", "/", string.Empty);
+			defaultUrls[0] = new ConfigUrls("https://files.updates.example/file/app/", "/", string.Empty);
+			defaultUrls[1] = new ConfigUrls("https://cdn.updates.example/", "/", string.Empty);
 		}
 
-		_currRemote.test_urls = hostA;
-		_currRemote.urls = hostA;
+		_currRemote.test_urls = defaultUrls;
+		_currRemote.urls = defaultUrls;
 
 		_currUrls = _currRemote.test_urls[0];
 	}
@@ -861,51 +861,51 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 	IEnumerator DownloadZip(string fileUrl, string localUrl, int step, int total)
 	{
-		float par1 = 0;
-		float par2 = 0;
+		float progressStart = 0;
+		float progressSpan = 0;
 		if (total == 3)
 		{
 			if (step == 1)
 			{
-				par1 = 0;
-				par2 = 0.1f;
+				progressStart = 0;
+				progressSpan = 0.1f;
 			}
 			else if (step == 2)
 			{
-				par1 = 0.1f;
-				par2 = 0.4f;
+				progressStart = 0.1f;
+				progressSpan = 0.4f;
 			}
 			else if (step == 3)
 			{
-				par1 = 0.5f;
-				par2 = 0.4f;
+				progressStart = 0.5f;
+				progressSpan = 0.4f;
 			}
 		}
 		else
 		{
 			if (step == 1)
 			{
-				par1 = 0;
-				par2 = 0.4f;
+				progressStart = 0;
+				progressSpan = 0.4f;
 			}
 			else if (step == 2 || step == 3)
 			{
-				par1 = 0.5f;
-				par2 = 0.4f;
+				progressStart = 0.5f;
+				progressSpan = 0.4f;
 			}
 		}
 		yield return _DownLoad(fileUrl, localUrl, delegate (float pro)
 		{
 			if (OnProgress != null)
 			{
-				OnProgress(par1 + par2 * pro);
+				OnProgress(progressStart + progressSpan * pro);
 			}
 		},
 		null, null, true);
 
 		if (OnProgress != null)
 		{
-			OnProgress(par1 + par2);
+			OnProgress(progressStart + progressSpan);
 		}
 		yield return new WaitForEndOfFrame();
 	}
