@@ -133,15 +133,15 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 	void Awake()
 	{
-		if (AppUpdateAndDownloader.m_instance != null)
+		if (m_instance != null)
 		{
-			GameObject.Destroy(this.gameObject);
+			GameObject.Destroy(gameObject);
 			return;
 		}
 
-		AppUpdateAndDownloader.m_instance = this;
-		this.name = "[AppUpdateAndDownloader]";
-		GameObject.DontDestroyOnLoad(this.gameObject);
+		m_instance = this;
+		name = "[AppUpdateAndDownloader]";
+		GameObject.DontDestroyOnLoad(gameObject);
 
 		_currentVersion = 1;
 		_currRemote = new RemoteConfig();
@@ -283,7 +283,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		PlayerPrefs.SetInt("MiniVersion", AppConst.resVersion);
 		PlayerPrefs.Save();
 
-		File.WriteAllText(Application.persistentDataPath + "/mainapp.txt", www.text);
+		File.WriteAllText(Application.persistentDataPath + "/" + MAINAPP + ".txt", www.text);
 		www.Dispose();
 
 		yield return new WaitForSeconds(0.1f);
@@ -387,7 +387,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 				if (OnProgress != null)
 				{
-					OnProgress((float)j / (float)localApps.Length + ((float)i + 1f) / strFiles.Length / localApps.Length);
+					OnProgress((float)j / localApps.Length + (i + 1f) / strFiles.Length / localApps.Length);
 				}
 
 			}
@@ -480,7 +480,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			WebURL.Append("&");
 		}
 		WebURL.Append("ran=");
-		WebURL.Append(System.DateTime.Now.ToString("yyyymmddhhmmss"));
+		WebURL.Append(DateTime.Now.ToString("yyyymmddhhmmss"));
 		var listUrl = _currUrls.url + EncodeURL(WebURL.ToString());
 
 		Debug.Log("Download..." + listUrl);
@@ -532,12 +532,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					{
 						if (File.Exists(localFile + "_"))
 						{
-							string md5_t = LuaFramework.Util.md5file(localFile + "_");
+							string md5_t = Util.md5file(localFile + "_");
 							canUpdate = !md5.Equals(md5_t);
 						}
 						else
 						{
-							string md5_t = LuaFramework.Util.md5file(localFile);
+							string md5_t = Util.md5file(localFile);
 							canUpdate = !md5.Equals(md5_t);
 						}
 					}
@@ -585,7 +585,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 
 		if (updateFiles.Count > 0)
 		{
-			var dic = new System.Collections.Generic.Dictionary<string, string>();
+			var dic = new Dictionary<string, string>();
 			dic["food_id"] = app;
 			dic["download_from"] = _currUrls.url;
 			PluginManager.Instance.analyticsPlugin.SendEvent("update_start", dic);
@@ -700,7 +700,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			yield return CheckURL();
 			string dataPath = Application.persistentDataPath + "/";
 
-			var dic = new System.Collections.Generic.Dictionary<string, string>();
+			var dic = new Dictionary<string, string>();
 			dic["food_id"] = _currentSonApp;
 			dic["download_from"] = _currUrls.url;
 			PluginManager.Instance.analyticsPlugin.SendEvent("download_start", dic);
@@ -791,7 +791,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				WebURL.Append("&");
 			}
 			WebURL.Append("ran=");
-			WebURL.Append(System.DateTime.Now.ToString("yyyymmddhhmmss"));
+			WebURL.Append(DateTime.Now.ToString("yyyymmddhhmmss"));
 			var listUrl = _currUrls.url + EncodeURL(WebURL.ToString());
 
 			Debug.Log("Download..." + listUrl);
@@ -1000,7 +1000,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				if (strArr.Length == 2)
 				{
 					//相同
-					if (System.IO.File.Exists(localUrl) && LuaFramework.Util.md5file(localUrl) == strArr[0])
+					if (File.Exists(localUrl) && Util.md5file(localUrl) == strArr[0])
 					{
 						//直接完成
 						Debug.Log("Download...和本地相同:" + localUrl);
