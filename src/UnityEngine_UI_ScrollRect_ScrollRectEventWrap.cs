@@ -1,18 +1,14 @@
 public class UnityEngine_UI_ScrollRect_ScrollRectEventWrap
 {
-	public UnityEngine_UI_ScrollRect_ScrollRectEventWrap()
-	{
-	}
-
 	public static void Register(LuaInterface.LuaState L)
 	{
 		L.BeginClass(typeof(UnityEngine.UI.ScrollRect.ScrollRectEvent), typeof(UnityEngine.Events.UnityEvent<UnityEngine.Vector2>), null);
-		L.RegFunction("New", new LuaInterface.LuaCSFunction(UnityEngine_UI_ScrollRect_ScrollRectEventWrap._CreateUnityEngine_UI_ScrollRect_ScrollRectEvent));
-		L.RegFunction("__tostring", new LuaInterface.LuaCSFunction(LuaInterface.ToLua.op_ToString));
+		L.RegFunction("New", _CreateUnityEngine_UI_ScrollRect_ScrollRectEvent);
+		L.RegFunction("__tostring", LuaInterface.ToLua.op_ToString);
 		L.EndClass();
 	}
 
-	[LuaInterface.MonoPInvokeCallbackAttribute(typeof(LuaInterface.LuaCSFunction))]
+	[LuaInterface.MonoPInvokeCallback(typeof(LuaInterface.LuaCSFunction))]
 	private static int _CreateUnityEngine_UI_ScrollRect_ScrollRectEvent(System.IntPtr L)
 	{
 		int result;
@@ -20,11 +16,10 @@ public class UnityEngine_UI_ScrollRect_ScrollRectEventWrap
 		{
 			// Stack height is the argument count; only a call with no arguments builds an
 			// instance, and any other count raises a script error.
-			int num = LuaInterface.LuaDLL.lua_gettop(L);
-			if (num == 0)
+			int count = LuaInterface.LuaDLL.lua_gettop(L);
+			if (count == 0)
 			{
-				UnityEngine.UI.ScrollRect.ScrollRectEvent ScrollRectEvent = new UnityEngine.UI.ScrollRect.ScrollRectEvent();
-				LuaInterface.ToLua.PushObject(L, ScrollRectEvent);
+				LuaInterface.ToLua.PushObject(L, new UnityEngine.UI.ScrollRect.ScrollRectEvent());
 				result = 1;
 			}
 			else
